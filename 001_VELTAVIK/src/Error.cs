@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace VELTAVIK
+{
+	public enum Error
+	{
+		OK,
+		MISSING_KEY,
+		MISSING_VERSION,
+		MISSING_DATA_ROOT,
+		MISSING_UID,
+		AUTHENTICATION_FAILED,
+		BAD_DATA_ROOT,
+		BAD_UID,
+		SESSION_ALREADY_STARTED,
+		UNREACHABLE
+	}
+
+	public delegate void LogGeneralEventHandler(string name, Dictionary<string,object> data);
+
+	public delegate bool WifiDelegate();
+}
