@@ -107,7 +107,7 @@ namespace VELTAVIK
 
         Dictionary<string, string> info;
 
-        Error _lastError = null;
+        Error _lastError = Error.OK;
 
         bool reachable = false;
         bool sessionActive = false;

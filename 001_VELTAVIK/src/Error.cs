@@ -16,7 +16,5 @@ namespace VELTAVIK
 		UNREACHABLE
 	}
 
-	public delegate void LogGeneralEventHandler(string name, Dictionary<string,object> data);
-
 	public delegate bool WifiDelegate();
 }
