@@ -4,6 +4,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using LitJson;
+using VELTAVIK;
 using Xunit;
 
 // The library keeps static state: tests run one at a time.
@@ -45,6 +47,32 @@ static class TestSupport
 		AnalyticsServer.AnalyticsServer server = new AnalyticsServer.AnalyticsServer(port, Key, config ?? Config());
 		server.Start();
 		return server;
+	}
+
+	/// <summary>
+	/// A client whose session has started and whose first transmission has ended.
+	/// </summary>
+	public static API StartedClient(int port, WifiDelegate wifi = null, string key = Key, string dataRoot = null)
+	{
+		API api = new API("http://127.0.0.1:" + port, key, "1.0", Info(dataRoot ?? NewDataRoot()), wifi);
+		api.StartSession();
+		api.WaitForCompletion();
+		return api;
+	}
+
+	/// <summary>
+	/// Sends every queued event by force once no transmission is running.
+	/// </summary>
+	public static void Flush(API api)
+	{
+		api.WaitForCompletion();
+		api.ProcessEvents(true);
+		api.WaitForCompletion();
+	}
+
+	public static JsonData Params(AnalyticsServer.KeptEvent evt)
+	{
+		return JsonMapper.ToObject(evt.Params);
 	}
 
 	public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)

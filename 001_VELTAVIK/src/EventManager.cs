@@ -120,6 +120,8 @@ namespace VELTAVIK
 		}
 		public void DumpEvents()
 		{
+			foreach(KeyValuePair<string,MetricTracker> metric in event_log)
+				API.Log("Event " + metric.Key + " " + metric.Value);
 		}
 		private void LoadEvents()
 		{
@@ -225,6 +227,9 @@ namespace VELTAVIK
 
 		private void AddLoggingMetric(Events.General evt)
 		{
+			if(!event_log.ContainsKey(evt.Name))
+				event_log.Add(evt.Name, new MetricTracker());
+			event_log[evt.Name].Track(evt.Value.Length, evt.EncodeTime);
 		}
 		private string _SendGeneralEvents(List<General>events,string session)
 		{

@@ -31,6 +31,17 @@ namespace VELTAVIK
 		public int Count{get{return timesCalled;}}
 		public UInt32 TotalBytes { get { return bytesSent; } }
 
+		public void Track(int bytes, long encodeTime)
+		{
+			if (timesCalled == 0 || bytes < minBytesSent) minBytesSent = (uint)bytes;
+			if (bytes > maxBytesSent) maxBytesSent = (uint)bytes;
+			if (timesCalled == 0 || encodeTime < minEncodeTime) minEncodeTime = encodeTime;
+			if (encodeTime > maxEncodeTime) maxEncodeTime = encodeTime;
+			bytesSent += (uint)bytes;
+			totalEncodeTime += encodeTime;
+			timesCalled++;
+		}
+
 		public override string ToString ()
 		{
 			return "c: " + Count 
