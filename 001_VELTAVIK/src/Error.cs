@@ -13,7 +13,9 @@ namespace VELTAVIK
 		BAD_DATA_ROOT,
 		BAD_UID,
 		SESSION_ALREADY_STARTED,
-		UNREACHABLE
+		UNREACHABLE,
+		VELTAVIKErrorJSONGenerate,
+		VELTAVIKErrorNetwork
 	}
 
 	public delegate bool WifiDelegate();

@@ -33,7 +33,7 @@ public class DMOAnalyticsBinding : MonoBehaviour
 				using (var jc = new AndroidJavaClass("com.dravador.ducktales.UnityPlayerCustomActivity")) 
 				{
 					// For any other store no keys are passed, but the event is still sent.
-					if (store == AppStore.Google)	
+					if (store == AppStore.GooglePlay)	
 					{
 						jc.CallStatic("_setDMOAnalyticsKeys", googlePlayKey, googlePlaySecret);
 					}
@@ -70,7 +70,7 @@ public class DMOAnalyticsBinding : MonoBehaviour
 						// static and nothing here resets it.
 						if (!keysSet)
 						{
-							if (store == AppStore.Google)	
+							if (store == AppStore.GooglePlay)	
 							{
 								jc.CallStatic("_setDMOAnalyticsKeys", googlePlayKey, googlePlaySecret);
 							}

@@ -11,7 +11,7 @@ public class UnityVeltavikPlugin : MonoBehaviour
 
     public static UnityVeltavikPlugin Instance { get; private set; }
     public string DeviceID { get { return veltavik.DeviceID; } }
-    private static VELTAVIKHelper veltavik { get; set; }
+    private static API veltavik { get; set; }
 
     public bool useOverride = false;
     public string apiKey = string.Empty;
@@ -47,23 +47,23 @@ public class UnityVeltavikPlugin : MonoBehaviour
             // set debugger if not suppressed
             if( !supressDebug )
             {
-                VELTAVIKHelper.logger = UnityEngine.Debug.Log;
-                VELTAVIKHelper.errLogger = UnityEngine.Debug.LogError;
+                API.logger = UnityEngine.Debug.Log;
+                API.errLogger = UnityEngine.Debug.LogError;
             }
             else
             {
-                VELTAVIKHelper.logger = null;
-                VELTAVIKHelper.errLogger = null;
+                API.logger = null;
+                API.errLogger = null;
             }
             
             // init helper with the desired constructor
             if( useOverride && urlOverride != string.Empty )
     		{
-    			veltavik = new VELTAVIKHelper(urlOverride, apiKey, version, GetSystemInfo(), WifiConnection);
+    			veltavik = new API(urlOverride, apiKey, version, GetSystemInfo(), WifiConnection);
             }
             else
             {
-                veltavik = new VELTAVIKHelper(apiKey, version, GetSystemInfo(), WifiConnection);
+                veltavik = new API(apiKey, version, GetSystemInfo(), WifiConnection);
             }
             
             // Receivers run after veltavik is set, so their Track calls take effect, and before

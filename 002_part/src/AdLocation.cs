@@ -1,0 +1,9 @@
+public enum AdLocation
+{
+	GameLoader,
+	iCon,
+	Options,
+	PickMap,
+	PostGameInt,
+	PreGameInt
+}

@@ -1,0 +1,5 @@
+public enum AppStore
+{
+	Amazon,
+	GooglePlay
+}
