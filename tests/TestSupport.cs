@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using LitJson;
 using VELTAVIK;
@@ -81,5 +82,96 @@ static class TestSupport
 		while (!condition() && DateTime.Now < end)
 			Thread.Sleep(20);
 		return condition();
+	}
+
+	/// <summary>
+	/// What the action printed to the console.
+	/// </summary>
+	public static string CaptureConsole(Action action)
+	{
+		TextWriter console = Console.Out;
+		StringWriter captured = new StringWriter();
+		Console.SetOut(captured);
+		try
+		{
+			action();
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		return captured.ToString();
+	}
+}
+
+/// <summary>
+/// A plain HTTP server on loopback that keeps each request it gets (head and body) and answers
+/// each with "answer-N".
+/// </summary>
+class LoopbackHttp
+{
+	public readonly int Port;
+	public readonly List<string> Requests = new List<string>();
+	readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+	public LoopbackHttp()
+	{
+		listener.Start();
+		Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		new Thread(Serve) { IsBackground = true }.Start();
+	}
+
+	public void Stop()
+	{
+		listener.Stop();
+	}
+
+	void Serve()
+	{
+		try
+		{
+			while (true)
+			{
+				using (TcpClient client = listener.AcceptTcpClient())
+				{
+					NetworkStream stream = client.GetStream();
+					string request = string.Empty;
+					byte[] buffer = new byte[4096];
+					bool continued = false;
+					while (!request.Contains("\r\n\r\n") || !HasBody(request))
+					{
+						int read = stream.Read(buffer, 0, buffer.Length);
+						if (read == 0)
+							break;
+						request += Encoding.UTF8.GetString(buffer, 0, read);
+						if (!continued && request.Contains("\r\n\r\n") && request.IndexOf("100-continue", StringComparison.OrdinalIgnoreCase) >= 0)
+						{
+							continued = true;
+							stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
+						}
+					}
+					string answer;
+					lock (Requests)
+					{
+						Requests.Add(request);
+						answer = "answer-" + Requests.Count;
+					}
+					byte[] response = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n" + answer);
+					stream.Write(response, 0, response.Length);
+				}
+			}
+		}
+		catch (Exception)
+		{
+		}
+	}
+
+	static bool HasBody(string request)
+	{
+		int head = request.IndexOf("\r\n\r\n") + 4;
+		foreach (string line in request.Substring(0, head).Split('\n'))
+			if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+				return request.Length - head >= int.Parse(line.Substring(15).Trim());
+		return true;
 	}
 }
