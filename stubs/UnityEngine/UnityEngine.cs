@@ -9,6 +9,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -173,7 +174,7 @@ namespace UnityEngine
 	{
 		public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
 		public static int processorCount { get { return Environment.ProcessorCount; } }
-		public static string processorType { get { return Environment.Is64BitOperatingSystem ? "x64" : "x86"; } }
+		public static string processorType { get { return RuntimeInformation.OSArchitecture.ToString(); } }
 		public static DeviceType deviceType { get { return DeviceType.Desktop; } }
 		/// <summary>
 		/// No graphics device here: the name the engine gives when it runs without one.
