@@ -9,12 +9,16 @@ public class ScriptTests
 {
 	const string Activity = "com.dravador.ducktales.UnityPlayerCustomActivity.";
 
+	/// <summary>
+	/// The calls that the device stand-in reported to the game's activity, without its class name.
+	/// </summary>
 	static string[] OnAndroid(Action action)
 	{
 		Application.platform = RuntimePlatform.Android;
 		try
 		{
-			return TestSupport.CaptureConsole(action).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+			return TestSupport.CaptureConsole(action).Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+				.Where(c => c.StartsWith(Activity)).Select(c => c.Substring(Activity.Length)).ToArray();
 		}
 		finally
 		{
@@ -60,7 +64,7 @@ public class ScriptTests
 			BurstlyBinding.HideAds(AdLocation.PickMap);
 			BurstlyBinding.HideAds();
 			BurstlyBinding.InitAd(AppStore.GooglePlay);
-		}).Where(c => c.StartsWith(Activity)).Select(c => c.Substring(Activity.Length)).ToArray();
+		});
 
 		Assert.Equal(new[] {
 			"_burstlyInit(YOUR_BURSTLY_AMAZON_KEY)",
@@ -83,7 +87,7 @@ public class ScriptTests
 			DMOAnalyticsBinding.LogAnalyticsEvent("e2", AppStore.GooglePlay);
 			DMOAnalyticsBinding.LogAnalyticsEventWithContext("s1", new Dictionary<string, object> { { "level", 2 } }, AppStore.GooglePlay);
 			DMOAnalyticsBinding.LogAnalyticsEventWithContext("s2", new Dictionary<string, object>(), AppStore.GooglePlay);
-		}).Where(c => c.StartsWith(Activity)).Select(c => c.Substring(Activity.Length)).ToArray();
+		});
 
 		Assert.Equal(new[] {
 			"_setDMOAnalyticsKeys(YOUR_AMAZON_KEY, YOUR_AMAZON_SECRET)",
@@ -98,12 +102,12 @@ public class ScriptTests
 	[Fact]
 	public void ReferralStoreBindingShowsTheStore()
 	{
-		Assert.Contains(Activity + "_referralStoreShowButton()", OnAndroid(ReferralStoreBinding.ShowStore));
+		Assert.Equal(new[] { "_referralStoreShowButton()" }, OnAndroid(ReferralStoreBinding.ShowStore));
 	}
 
 	[Fact]
 	public void TapjoyBindingShowsTheOfferWall()
 	{
-		Assert.Contains(Activity + "_tapjoyShowOffersWall(app-id)", OnAndroid(() => TapjoyBinding.ShowOfferWall("app-id")));
+		Assert.Equal(new[] { "_tapjoyShowOffersWall(app-id)" }, OnAndroid(() => TapjoyBinding.ShowOfferWall("app-id")));
 	}
 }
