@@ -58,6 +58,7 @@ public class ScriptTests
 		string[] calls = OnAndroid(() =>
 		{
 			BurstlyBinding.InitAd(AppStore.Amazon);
+			BurstlyBinding.ShowIconAd(AdLocation.iCon);
 			BurstlyBinding.ShowBannerAd(AdLocation.Options, new Vector3(1, 2, 0));
 			BurstlyBinding.ShowBannerAd(AdLocation.PickMap, new Vector3(3, 4, 0));
 			BurstlyBinding.ShowInterstitial(AdLocation.PostGameInt);
@@ -68,6 +69,7 @@ public class ScriptTests
 
 		Assert.Equal(new[] {
 			"_burstlyInit(YOUR_BURSTLY_AMAZON_KEY)",
+			"_burstlyShowIconAd(YOUR_ICON_BANNER_ZONE_ID_AMAZON)",
 			"_burstlyCreateAd(YOUR_BURSTLY_AMAZON_KEY, YOUR_OPTIONS_ZONE_ID_AMAZON, Options, 1, 2)",
 			"_burstlyShowBannerAd(YOUR_OPTIONS_ZONE_ID_AMAZON)",
 			"_burstlyCreateAd(YOUR_BURSTLY_AMAZON_KEY, YOUR_PICK_YOUR_MAP_ZONE_ID_AMAZON, PickMap, 3, 4)",
@@ -106,8 +108,9 @@ public class ScriptTests
 	}
 
 	[Fact]
-	public void TapjoyBindingShowsTheOfferWall()
+	public void TapjoyBindingShowsTheOfferWallAndSetsTheUserId()
 	{
-		Assert.Equal(new[] { "_tapjoyShowOffersWall(app-id)" }, OnAndroid(() => TapjoyBinding.ShowOfferWall("app-id")));
+		Assert.Equal(new[] { "_tapjoyShowOffersWall(app-id)", "_tapjoySetUserId(user-1)" },
+			OnAndroid(() => { TapjoyBinding.ShowOfferWall("app-id"); TapjoyBinding.SetUserId("user-1"); }));
 	}
 }

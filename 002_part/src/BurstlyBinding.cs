@@ -194,6 +194,7 @@ public class BurstlyBinding : MonoBehaviour
         {
             using( AndroidJavaClass unityPlayerClass = new AndroidJavaClass( "com.dravador.ducktales.UnityPlayerCustomActivity" ) )
             {
+                unityPlayerClass.CallStatic("_burstlyShowIconAd", ads[location]);
             }
         }
     }

@@ -44,6 +44,7 @@ public class TapjoyBinding
 #endif
 		if (Application.platform == RuntimePlatform.Android) {
 			using (AndroidJavaClass jc = new AndroidJavaClass("com.dravador.ducktales.UnityPlayerCustomActivity")) {
+				jc.CallStatic("_tapjoySetUserId", userId);
 			}
 		}
 	}
