@@ -18,7 +18,10 @@ public class ClientTests
 		Dictionary<string, string> badUid = TestSupport.Info(root);
 		badUid["deviceUID"] = "not-a-device-id";
 
-		Assert.Equal(Error.MISSING_KEY, new API("http://127.0.0.1:1", null, "1.0", TestSupport.Info(root)).LastError);
+		API noKey = new API("http://127.0.0.1:1", null, "1.0", TestSupport.Info(root));
+		Assert.Equal(Error.MISSING_KEY, noKey.LastError);
+		Assert.Equal(Error.MISSING_KEY, noKey.StartSession());
+		noKey.StopSession();
 		Assert.Equal(Error.MISSING_VERSION, new API("http://127.0.0.1:1", TestSupport.Key, null, TestSupport.Info(root)).LastError);
 		Assert.Equal(Error.MISSING_DATA_ROOT, new API("http://127.0.0.1:1", TestSupport.Key, "1.0", noRoot).LastError);
 		Assert.Equal(Error.MISSING_UID, new API("http://127.0.0.1:1", TestSupport.Key, "1.0", noUid).LastError);

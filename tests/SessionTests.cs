@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using LitJson;
 using VELTAVIK;
 using Xunit;
@@ -24,6 +25,11 @@ namespace Game
 	public class Item
 	{
 		[VELTAVIKData("item", true)] public string name = "sword";
+	}
+
+	public class Node
+	{
+		public Node next;
 	}
 }
 
@@ -64,6 +70,9 @@ public class SessionTests
 
 		api.SendGeneralEvent("boss_fight", new object[] { new Game.Item() }, new Dictionary<string, object> { { "difficulty", "hard" } });
 		api.SendGeneralEvent("walk");
+		Game.Node loop = new Game.Node();
+		loop.next = loop;
+		api.SendGeneralEvent("unwritable", null, new Dictionary<string, object> { { "loop", loop }, { "none", null } });
 		Assert.Single(server.Events);
 		TestSupport.Flush(api);
 
@@ -85,6 +94,7 @@ public class SessionTests
 		Assert.Contains("Game.Player.score", walk.Keys);
 		Assert.DoesNotContain("Game.Player.boss", walk.Keys);
 		Assert.DoesNotContain("item", walk.Keys);
+		Assert.Equal("{}", server.Events.Single(e => e.Name == "unwritable").Params);
 		GC.KeepAlive(player);
 		api.StopSession();
 		server.Stop();
@@ -192,6 +202,30 @@ public class SessionTests
 	}
 
 	[Fact]
+	public void ABackEndThatClosesWithoutAReplyIsUnreachable()
+	{
+		RawBackEnd backEnd = new RawBackEnd(null);
+
+		API api = TestSupport.StartedClient(backEnd.Port);
+
+		Assert.Equal(Error.UNREACHABLE, api.LastError);
+		Assert.Equal(1, backEnd.Requests);
+		Assert.Equal(1, api.EventsInQueue);
+		backEnd.Stop();
+	}
+
+	[Fact]
+	public void AReplyIsReadWholeWhenItsCharactersTakeSeveralBytes()
+	{
+		RawBackEnd backEnd = new RawBackEnd("{\"session_id\": \"sesión-€\"}");
+
+		API api = TestSupport.StartedClient(backEnd.Port);
+
+		Assert.Equal("sesión-€", api.SessionID);
+		backEnd.Stop();
+	}
+
+	[Fact]
 	public void OfflineEventsWaitInTheQueueFileAndALaterSessionSendsThem()
 	{
 		int port = TestSupport.FreePort();
@@ -202,6 +236,13 @@ public class SessionTests
 		offline.SendGeneralEvent("offline_evt");
 		offline.ProcessEvents(true);
 		Assert.Equal(2, offline.EventsInQueue);
+		Assert.Contains("offline_evt", File.ReadAllText(Path.Combine(root, "eventlog.txt")));
+
+		// A client that loads the queue and exits before any event of its own keeps it: this is
+		// what the runtime runs at process exit.
+		API idle = new API("http://127.0.0.1:" + port, TestSupport.Key, "1.0", TestSupport.Info(root));
+		object events = typeof(API).GetField("eventManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(idle);
+		events.GetType().GetMethod("EnsureWriteCompleted", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(events, new object[] { null, EventArgs.Empty });
 		Assert.Contains("offline_evt", File.ReadAllText(Path.Combine(root, "eventlog.txt")));
 
 		var server = TestSupport.StartServer(port);

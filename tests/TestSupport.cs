@@ -175,3 +175,64 @@ class LoopbackHttp
 		return true;
 	}
 }
+
+/// <summary>
+/// A back end on loopback for the client's own HTTP reader. It counts the requests it gets and
+/// answers each with the reply, written in two parts split inside its first multi-byte character,
+/// and keeps the connection open; with no reply it closes the connection without answering.
+/// </summary>
+class RawBackEnd
+{
+	public readonly int Port;
+	public int Requests;
+	readonly string reply;
+	readonly List<TcpClient> open = new List<TcpClient>();
+	readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+	public RawBackEnd(string reply)
+	{
+		this.reply = reply;
+		listener.Start();
+		Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		new Thread(Serve) { IsBackground = true }.Start();
+	}
+
+	public void Stop()
+	{
+		listener.Stop();
+		lock (open)
+			foreach (TcpClient client in open)
+				client.Close();
+	}
+
+	void Serve()
+	{
+		try
+		{
+			while (true)
+			{
+				TcpClient client = listener.AcceptTcpClient();
+				NetworkStream stream = client.GetStream();
+				stream.Read(new byte[8192], 0, 8192);
+				Interlocked.Increment(ref Requests);
+				if (reply == null)
+				{
+					client.Close();
+					continue;
+				}
+				lock (open)
+					open.Add(client);
+				byte[] body = Encoding.UTF8.GetBytes(reply);
+				byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n");
+				int split = Array.FindIndex(body, b => b >= 0x80) + 1;
+				stream.Write(head, 0, head.Length);
+				stream.Write(body, 0, split);
+				Thread.Sleep(200);
+				stream.Write(body, split, body.Length - split);
+			}
+		}
+		catch (Exception)
+		{
+		}
+	}
+}

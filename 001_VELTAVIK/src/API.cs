@@ -94,8 +94,8 @@ namespace VELTAVIK
             this.key = key;
             this.version = version;
             this.info = info;
-            // If this is not OK, session and eventManager stay null. StartSession and StopSession
-            // then fail on a null session, while ProcessEvents and the Send methods return early.
+            // If this is not OK, session and eventManager stay null. StartSession then returns this
+            // error, while StopSession, ProcessEvents and the Send methods return early.
             LastError = InitSession(handler);
         }
         
@@ -120,10 +120,9 @@ namespace VELTAVIK
                 return Error.MISSING_DATA_ROOT;
             if (!info.ContainsKey("deviceUID"))
                 return Error.MISSING_UID;
-            // IsMatch is not anchored, so any run of 32 or more hex digits or dashes anywhere in
-            // the value passes. A 36-character GUID passes, and so does the same GUID with extra
-            // characters around it.
-            if (!Regex.IsMatch(info["deviceUID"], "[a-fA-F0-9-]{32,}"))
+            // The whole value must be 32 or more hex digits or dashes. A 36-character GUID passes,
+            // the same GUID with extra characters around it does not.
+            if (!Regex.IsMatch(info["deviceUID"], "^[a-fA-F0-9-]{32,}$"))
                 return Error.BAD_UID;
             return Error.OK;
         }
@@ -214,6 +213,8 @@ namespace VELTAVIK
         {
             Log("Starting session");
 
+            if (session == null)
+                return LastError;
             if (sessionActive)
                 return Error.SESSION_ALREADY_STARTED;
             // The flag is set before any work, so a second call returns SESSION_ALREADY_STARTED
@@ -472,33 +473,38 @@ namespace VELTAVIK
                         if (o != null)
                             AttributeManager.ManageObject(o);
 
-                eventStopwatch.Reset();
-                eventStopwatch.Start();
+                try
+                {
+                    eventStopwatch.Reset();
+                    eventStopwatch.Start();
                 
-                // extras may be null here; it is passed by ref so a dictionary may be created for
-                // it.
-                session.AddVELTAVIKStandardData( ref extras );
+                    // extras may be null here; it is passed by ref so a dictionary may be created for
+                    // it.
+                    session.AddVELTAVIKStandardData( ref extras );
                 
-                // Collects every tracked type and object, including those just added from
-                // itemsToInclude, before the JSON is built.
-                string json_str = AttributeManager.GetEventData( evtName, extras );
+                    // Collects every tracked type and object, including those just added from
+                    // itemsToInclude, before the JSON is built.
+                    string json_str = AttributeManager.GetEventData( evtName, extras );
                 
-                eventStopwatch.Stop();
-                Log("Encoding event " + evtName + " took " + eventStopwatch.ElapsedMilliseconds + " ms");
+                    eventStopwatch.Stop();
+                    Log("Encoding event " + evtName + " took " + eventStopwatch.ElapsedMilliseconds + " ms");
 
-                Log("data string = " + json_str);
+                    Log("data string = " + json_str);
                 
-                try {
-                    eventManager.RecordGeneralEvent(evtName, json_str, eventStopwatch.ElapsedMilliseconds);
-                } catch (ObjectDisposedException e) {
-                    LogError("Caught disposed exception " + e.ToString());
+                    try {
+                        eventManager.RecordGeneralEvent(evtName, json_str, eventStopwatch.ElapsedMilliseconds);
+                    } catch (ObjectDisposedException e) {
+                        LogError("Caught disposed exception " + e.ToString());
+                    }
                 }
-                
-                // Clean up all our managed objects
-                if (itemsToInclude != null)
-                    foreach (object o in itemsToInclude)
-                        if (o != null)
-                            AttributeManager.RemoveObject(o);
+                finally
+                {
+                    // Clean up all our managed objects, also when building the event threw
+                    if (itemsToInclude != null)
+                        foreach (object o in itemsToInclude)
+                            if (o != null)
+                                AttributeManager.RemoveObject(o);
+                }
 
                 ProcessEvents(  );
             }
@@ -539,9 +545,7 @@ namespace VELTAVIK
             }
             catch (Exception e)
             {
-                // If o is null, the handler itself throws NullReferenceException on o.GetType(),
-                // and that exception escapes this method.
-                LogError("Exception in API::TrackObject. Object=" + o.GetType() + "(" + o.ToString() + ") - Details = " + e.ToString());
+                LogError("Exception in API::TrackObject. Object=" + (o == null ? null : o.GetType()) + "(" + o + ") - Details = " + e.ToString());
             }
         }
 
@@ -555,7 +559,7 @@ namespace VELTAVIK
             }
             catch (Exception e)
             {
-                LogError("Exception in API::UntrackObject. Object=" + o.GetType() + "(" + o.ToString() + ") - Details = " + e.ToString());
+                LogError("Exception in API::UntrackObject. Object=" + (o == null ? null : o.GetType()) + "(" + o + ") - Details = " + e.ToString());
             }
         }
 
@@ -593,11 +597,10 @@ namespace VELTAVIK
             if ( transmissionThread == null )
                 return;
             
-            // Join times out after the configured limit, and the reference is dropped either way.
-            // A thread still running is no longer seen by ProcessEvents, so a second transmission
-            // thread can then start.
-            transmissionThread.Join( session.ConfigManager.ActiveConfig.wait_for_completion_timeout_ms );
-            transmissionThread = null;
+            // Join times out after the configured limit. The reference is dropped only once the
+            // thread has finished, so ProcessEvents still sees one that runs on and starts no second.
+            if ( transmissionThread.Join( session.ConfigManager.ActiveConfig.wait_for_completion_timeout_ms ) )
+                transmissionThread = null;
         }
 
         // Gets data dictionary based on attribute marked objects (but, of course, NOT EVENTS)

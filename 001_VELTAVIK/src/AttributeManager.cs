@@ -78,10 +78,13 @@ namespace VELTAVIK
             if (obj != null)
             {
                 // A temporary manager registers itself in activeHelpers. RemoveSelf runs straight
-                // after so it does not take part in later events.
-                AttributeManager helper = new AttributeManager(obj);
-                helper.ProcessEvent("*", ref outputDict);
-                helper.RemoveSelf();
+                // after, under the same lock, so it takes part in no other event.
+                lock (managerLock)
+                {
+                    AttributeManager helper = new AttributeManager(obj);
+                    helper.ProcessEvent("*", ref outputDict);
+                    helper.RemoveSelf();
+                }
             }
 
             return outputDict;
@@ -131,9 +134,7 @@ namespace VELTAVIK
                 string s = string.Empty;
                 foreach (KeyValuePair<string, object> o in data) 
                 {
-                    // A null value in the dictionary throws here at GetType and escapes this
-                    // handler.
-                    s += "  " + o.Key + " = " + o.Value + " type(" + o.Value.GetType() + ")\n";
+                    s += "  " + o.Key + " = " + o.Value + " type(" + (o.Value == null ? null : o.Value.GetType()) + ")\n";
                 }
                 API.LogError("Data object was " + s);
                 
@@ -146,7 +147,7 @@ namespace VELTAVIK
                 string s = string.Empty;
                 foreach (KeyValuePair<string, object> o in data) 
                 {
-                    s += "  " + o.Key + " = " + o.Value + " type(" + o.Value.GetType() + ")\n";
+                    s += "  " + o.Key + " = " + o.Value + " type(" + (o.Value == null ? null : o.Value.GetType()) + ")\n";
                 }
                 API.LogError("Data object was " + s);
                 

@@ -43,17 +43,18 @@ namespace VELTAVIK
 		}
 		public void SetRetryDelay()
 		{
+			if(delayCount < session.ConfigManager.ActiveConfig.min_retry_time_s) delayCount = session.ConfigManager.ActiveConfig.min_retry_time_s;
 			API.Log("Next retry in " + delayCount + " seconds");
 			nextRetry = DateTime.Now.AddSeconds(delayCount);
 			delayCount *= 2f;
-			if(delayCount > MAX_DELAY) delayCount = MAX_DELAY;
+			if(delayCount > session.ConfigManager.ActiveConfig.max_retry_time_s) delayCount = session.ConfigManager.ActiveConfig.max_retry_time_s;
 		}
 
 		public void ClearRetryDelay()
 		{
 			if(nextRetry == DateTime.MinValue) return;
 			nextRetry = DateTime.MinValue;
-			delayCount = MIN_DELAY;
+			delayCount = session.ConfigManager.ActiveConfig.min_retry_time_s;
 			API.Log("Clearing retry delay");
 		}
 		void EnsureWriteCompleted (object sender, EventArgs e)
@@ -144,6 +145,7 @@ namespace VELTAVIK
 						PurgeOfflineEvents();
 					}
 					if(eventList == null) eventList = new List<General>();
+					CacheEventListData();
 					API.Log("Loaded " + eventList.Count + " events from previous run");
 				}
 			}

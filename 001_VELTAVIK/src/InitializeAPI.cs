@@ -138,8 +138,8 @@ namespace VELTAVIK
             ErrorResponse errorResponse = new ErrorResponse();
             try
             {
-                // A null response, which means no reply, falls through to the success branch
-                // below, because no error field was found.
+                // A null response, which means no reply, is a network failure and is reported
+                // below.
                 if(response != null)
                     errorResponse = JsonMapper.ToObject<ErrorResponse>(response);
             }
@@ -155,6 +155,12 @@ namespace VELTAVIK
                     errorResponse = new ErrorResponse();
             }
 
+            if(response == null)
+            {
+                // No reply at all is a network failure, which AttemptConnection reports as UNREACHABLE.
+                Authenticated = false;
+                throw new System.Net.WebException("No reply to authentication");
+            }
             if(!string.IsNullOrEmpty(errorResponse.error))
             {
                 Authenticated = false;

@@ -59,25 +59,27 @@ namespace VELTAVIK
 
 		public void SetRetryDelay()
         {
+            if (delayCount < api.ConfigManager.ActiveConfig.min_retry_time_s)
+                delayCount = api.ConfigManager.ActiveConfig.min_retry_time_s;
             VELTAVIKHelper.Log("Next retry in " + delayCount + " seconds");
-            // The delay doubles and is capped: 2, 4, 8, ... up to 120 seconds between attempts.
+            // The delay doubles and is capped: 2, 4, 8, ... up to max_retry_time_s (120 by default) between attempts.
             nextRetry = DateTime.Now.AddSeconds(delayCount);
             delayCount *= 2f;
-            if (delayCount > MAX_DELAY){
-                delayCount = MAX_DELAY;        
+            if (delayCount > api.ConfigManager.ActiveConfig.max_retry_time_s){
+                delayCount = api.ConfigManager.ActiveConfig.max_retry_time_s;        
             }
         }
         public void ClearRetryDelay()
         {
             // If no retry is scheduled, delayCount is left as is. Only a real reset puts it back
-            // to MIN_DELAY.
+            // to min_retry_time_s.
             if(nextRetry == DateTime.MinValue)
             {
                  //no need to clear what was already cleared
                 return;
             }
             nextRetry = DateTime.MinValue;
-            delayCount = MIN_DELAY;
+            delayCount = api.ConfigManager.ActiveConfig.min_retry_time_s;
             VELTAVIKHelper.Log("Clearing retry delay");
         }
 
@@ -201,6 +203,7 @@ namespace VELTAVIK
                         }
                         if (eventList == null)
                             eventList = new List<VELTAVIK.Events.General>();
+                        CacheEventListData();
 						VELTAVIKHelper.Log ("Loaded " + eventList.Count + " events from previous run");
 					}
 				} catch (DirectoryNotFoundException) {

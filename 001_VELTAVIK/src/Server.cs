@@ -70,6 +70,9 @@ namespace VELTAVIK
 					//wait for response
 					string raw_response = string.Empty;
 					byte[] response = new byte[2048];
+					// One decoder for the whole reply keeps a character split between two chunks whole
+					Decoder decoder = Encoding.UTF8.GetDecoder();
+					char[] chars = new char[Encoding.UTF8.GetMaxCharCount(response.Length)];
 					bool is_done = false;
 					int payload_length = -1;
 					int r = 0;
@@ -78,7 +81,7 @@ namespace VELTAVIK
 						r = sock.Receive(response);
 						if(r > 0)
 						{
-							string sub = Encoding.UTF8.GetString(response, 0, r).Trim('\0');;
+							string sub = new string(chars, 0, decoder.GetChars(response, 0, r, chars, 0)).Trim('\0');;
 							raw_response	+= sub;
 						}
 					}
@@ -109,12 +112,14 @@ namespace VELTAVIK
 							string[] spl = raw_response.ToString().Split(new string[] {"\r\n\r\n"}, StringSplitOptions.None);
 							if(spl.Length >= 2)
 							{
-								if(r == 0 || spl[1].Length == payload_length)
+								if(r == 0 || Encoding.UTF8.GetByteCount(spl[1]) == payload_length)
 								{
 									inputData = spl[1];
 									is_done = true;
 								}
 							}
+							// Closed before the body began: there is no reply
+							else if(r == 0) is_done = true;
 						}
 						if(!is_done)
 						{
@@ -123,7 +128,7 @@ namespace VELTAVIK
 								r = sock.Receive(response);
 								if(r > 0)
 								{
-									string sub = Encoding.UTF8.GetString(response, 0, r).Trim('\0');;
+									string sub = new string(chars, 0, decoder.GetChars(response, 0, r, chars, 0)).Trim('\0');;
 									raw_response	+= sub;
 									API.Log("Got string\n" + sub);
 									API.Log("RECEIVED " + r + " BYTES");

@@ -157,6 +157,12 @@ namespace VELTAVIK
 				if(err ==null) err = new ErrorResponse();
 			}
 
+			if(response == null)
+			{
+				// No reply at all is a network failure, which AttemptConnection reports as UNREACHABLE.
+				Authenticated = false;
+				throw new System.Net.WebException("No reply to authentication");
+			}
 			if(!string.IsNullOrEmpty(err.error))
 			{
 				Authenticated = false;

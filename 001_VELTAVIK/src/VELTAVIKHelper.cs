@@ -157,9 +157,9 @@ namespace VELTAVIK
 				return Error.MISSING_DATA_ROOT;
 			if(!info.ContainsKey("deviceUID"))
 				return Error.MISSING_UID;
-			// The pattern is unanchored, so it only requires a run of at least 32 hex digits or
-			// dashes somewhere in the value. For example, "id-" followed by 32 hex digits passes.
-			if(!Regex.IsMatch(info["deviceUID"], "[a-fA-F0-9-]{32,}"))
+			// The whole value must be at least 32 hex digits or dashes. For example, "id-" followed
+			// by 32 hex digits does not pass.
+			if(!Regex.IsMatch(info["deviceUID"], "^[a-fA-F0-9-]{32,}$"))
 				return Error.BAD_UID;
 			return Error.OK;
 		}
@@ -247,8 +247,8 @@ namespace VELTAVIK
 		public Error StartSession()
 		{
             Log("Starting session");
-			// The flag is set before initialization runs, so a failed start still blocks a second
-			// StartSession until StopSession clears it.
+			// The flag is set before initialization runs, so a second StartSession returns at once
+			// while this one runs. A failed start clears it again.
 			if(sessionActive)
 				return Error.SESSION_ALREADY_STARTED;
 			sessionActive = true;
@@ -266,6 +266,8 @@ namespace VELTAVIK
 				// retried later if the server was unreachable.
 				SendGeneralEvent("app_start");
 			}
+			else
+				sessionActive = false;
             Log("StartSession complete!");
 			return e;
 		}
@@ -416,30 +418,36 @@ namespace VELTAVIK
 				}
 			}
 
-			sw.Reset();
-			sw.Start();
-			string encodedArguments = AttributeManager.GetEventData(evtName, extras);
-			
-			// Log these attributes to all metric consumers
-			sw.Stop();
-			Log("Encoding event " + evtName + " took " + sw.ElapsedMilliseconds + " ms");
-			try {
-				// The time spent encoding is stored with the event and later summarized per event
-				// name by Metric.
-				metric.RecordGeneralEvent(evtName, encodedArguments, sw.ElapsedMilliseconds);
-			} catch(ObjectDisposedException e) {
-				LogError("Caught disposed exception " + e.ToString());
-			}
-
-			if(itemsToInclude != null)
+			try
 			{
-                foreach(object item in itemsToInclude)
-                {
-                    if(item != null)
-                    {
-                        AttributeManager.RemoveObject(item);
-                    }
-                }
+				sw.Reset();
+				sw.Start();
+				string encodedArguments = AttributeManager.GetEventData(evtName, extras);
+			
+				// Log these attributes to all metric consumers
+				sw.Stop();
+				Log("Encoding event " + evtName + " took " + sw.ElapsedMilliseconds + " ms");
+				try {
+					// The time spent encoding is stored with the event and later summarized per event
+					// name by Metric.
+					metric.RecordGeneralEvent(evtName, encodedArguments, sw.ElapsedMilliseconds);
+				} catch(ObjectDisposedException e) {
+					LogError("Caught disposed exception " + e.ToString());
+				}
+			}
+			finally
+			{
+				// The objects are released also when building the event threw
+				if(itemsToInclude != null)
+				{
+					foreach(object item in itemsToInclude)
+					{
+						if(item != null)
+						{
+							AttributeManager.RemoveObject(item);
+						}
+					}
+				}
 			}
 
 			// Finally, send the event if need be
@@ -507,10 +515,10 @@ namespace VELTAVIK
 		{
 			if(transmissionThread != null)
 			{
-				// After the timeout the thread is no longer referenced but may still be running.
-				// ProcessEvents' IsAlive check cannot see it after that point.
-				transmissionThread.Join (api.ConfigManager.ActiveConfig.wait_for_completion_timeout_ms);
-				transmissionThread = null;
+				// After the timeout the thread may still be running, so it stays referenced and
+				// ProcessEvents' IsAlive check still sees it.
+				if(transmissionThread.Join (api.ConfigManager.ActiveConfig.wait_for_completion_timeout_ms))
+					transmissionThread = null;
 			}
 		}
 

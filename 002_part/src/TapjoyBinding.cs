@@ -25,6 +25,11 @@ public class TapjoyBinding
 
 		public static void ShowOfferWall (string appId) 
 		{
+#if UNITY_IPHONE
+				if (Application.platform == RuntimePlatform.IPhonePlayer) {
+						_tapjoyShowOffers(appId);
+				}
+#endif
 				if (Application.platform == RuntimePlatform.Android) {
 						using (AndroidJavaClass jc = new AndroidJavaClass("com.dravador.ducktales.UnityPlayerCustomActivity")) {
 								jc.CallStatic("_tapjoyShowOffersWall", appId);
