@@ -17,7 +17,6 @@ namespace VELTAVIK
 		private Session session;
 
 		private const float MIN_DELAY = 2.0f;
-		private const float MAX_DELAY = 120.0f;
 		private DateTime nextRetry = DateTime.MinValue;
 		private float delayCount = MIN_DELAY;
 
@@ -43,11 +42,12 @@ namespace VELTAVIK
 		}
 		public void SetRetryDelay()
 		{
-			if(delayCount < session.ConfigManager.ActiveConfig.min_retry_time_s) delayCount = session.ConfigManager.ActiveConfig.min_retry_time_s;
+			Configuration conf = session.ConfigManager.ActiveConfig;
+			if(delayCount < conf.min_retry_time_s) delayCount = conf.min_retry_time_s;
 			API.Log("Next retry in " + delayCount + " seconds");
 			nextRetry = DateTime.Now.AddSeconds(delayCount);
 			delayCount *= 2f;
-			if(delayCount > session.ConfigManager.ActiveConfig.max_retry_time_s) delayCount = session.ConfigManager.ActiveConfig.max_retry_time_s;
+			if(delayCount > conf.max_retry_time_s) delayCount = conf.max_retry_time_s;
 		}
 
 		public void ClearRetryDelay()

@@ -27,7 +27,6 @@ namespace VELTAVIK
         private DateTime nextRetry = DateTime.MinValue;
         private float delayCount = MIN_DELAY;
         private const float MIN_DELAY = 2.0f;
-        private const float MAX_DELAY = 120.0f;
         
         public Metric(string dataRoot, string uid, InitializeAPI api)
         {
@@ -59,14 +58,15 @@ namespace VELTAVIK
 
 		public void SetRetryDelay()
         {
-            if (delayCount < api.ConfigManager.ActiveConfig.min_retry_time_s)
-                delayCount = api.ConfigManager.ActiveConfig.min_retry_time_s;
+            Configuration conf = api.ConfigManager.ActiveConfig;
+            if (delayCount < conf.min_retry_time_s)
+                delayCount = conf.min_retry_time_s;
             VELTAVIKHelper.Log("Next retry in " + delayCount + " seconds");
             // The delay doubles and is capped: 2, 4, 8, ... up to max_retry_time_s (120 by default) between attempts.
             nextRetry = DateTime.Now.AddSeconds(delayCount);
             delayCount *= 2f;
-            if (delayCount > api.ConfigManager.ActiveConfig.max_retry_time_s){
-                delayCount = api.ConfigManager.ActiveConfig.max_retry_time_s;        
+            if (delayCount > conf.max_retry_time_s){
+                delayCount = conf.max_retry_time_s;        
             }
         }
         public void ClearRetryDelay()
