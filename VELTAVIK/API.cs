@@ -14,8 +14,8 @@ namespace VELTAVIK
         /// <summary>
         /// Holds only what the setter below receives; nothing in this class reads it.
         /// </summary>
-        static string g_last_str;
-        public static string DEBUG_LAST_STRING_SENT { set { g_last_str = value; } }
+        static string last_string_sent;
+        public static string DEBUG_LAST_STRING_SENT { set { last_string_sent = value; } }
         
         static Action<string> _logger = null;
         /// <summary>
@@ -325,25 +325,25 @@ namespace VELTAVIK
             {
                 Log("Starting transmission attempt");
                 
-                API helper = obj as API;
-                if (helper == null)
+                API api = obj as API;
+                if (api == null)
                 {
                     LogError("No helper, bailing");
                     return;
                 }
                 
                 // Loop until we're done sending (stopSending = true)
-                while (!helper.stopSending)
+                while (!api.stopSending)
                 {
                     Log("Attempting to send batch");
                     
-                    ConfigurationManager conf = helper.session.ConfigManager;
+                    ConfigurationManager conf = api.session.ConfigManager;
                     
-                    if ( !helper.ServerReachable )
+                    if ( !api.ServerReachable )
                     {
                         Log("Attempting connection to server");
-                        helper.LastError = helper.AttemptConnection();
-                        if ( helper.LastError != Error.OK ) {
+                        api.LastError = api.AttemptConnection();
+                        if ( api.LastError != Error.OK ) {
                             LogError("Unable to connect with server, bailing");
                             // Stops the loop without sending; the retry delay set by
                             // AttemptConnection stays in force for later calls.
@@ -362,16 +362,16 @@ namespace VELTAVIK
                     }
                     
                     Log("Processing message batch");
-                    helper.LastError = helper.eventManager.ProcessEventBatch( conf.ActiveConfig.message_batch_size, helper.SessionID);
-                    if (helper.LastError == Error.UNREACHABLE) {
+                    api.LastError = api.eventManager.ProcessEventBatch( conf.ActiveConfig.message_batch_size, api.SessionID);
+                    if (api.LastError == Error.UNREACHABLE) {
                         LogError("Unable to reach server");
                         // Marks the server unreachable so the next transmission attempt reconnects
                         // before sending.
-                        helper.ServerReachable = false;
+                        api.ServerReachable = false;
                     }
                     // The loop goes on only while the last batch succeeded and at least one more
                     // full batch is queued. A partial remainder waits for a forced send.
-                    helper.stopSending = (helper.LastError != Error.OK) || !helper.eventManager.HasBatch( conf.ActiveConfig.message_batch_size );
+                    api.stopSending = (api.LastError != Error.OK) || !api.eventManager.HasBatch( conf.ActiveConfig.message_batch_size );
                     Log("Sent batch");
                 }
 

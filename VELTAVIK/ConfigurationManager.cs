@@ -13,7 +13,7 @@ namespace VELTAVIK
 		public int session_count = 0;
 
 
-		private WifiDelegate p = null;
+		private WifiDelegate isWifiAvailable = null;
 		public Dictionary<string, List<string>> blacklist = new Dictionary<string, List<string>>();
 		public Dictionary<string, List<string>> whitelist = new Dictionary<string, List<string>>();
 		public ConfigurationManager ()
@@ -41,7 +41,7 @@ namespace VELTAVIK
 				return IsWifiAvailable != null && IsWifiAvailable();
 			}
 		}
-		private WifiDelegate IsWifiAvailable{get{return p;} set{p = value;}}
+		private WifiDelegate IsWifiAvailable{get{return isWifiAvailable;} set{isWifiAvailable = value;}}
 
 
 		public void UpdateConfiguration(string json)

@@ -218,12 +218,12 @@ namespace VELTAVIK
 		}
 		private void CacheEventListData()
 		{	
-			int branchCount = session.ConfigManager.ActiveConfig.event_storage_limit;
+			int storedItems = session.ConfigManager.ActiveConfig.event_storage_limit;
 			lock(eventList)
 			{
-				if (branchCount > eventList.Count)
-					branchCount = eventList.Count;
-				eventListData = JsonMapper.ToJson (eventList.GetRange (eventList.Count - branchCount, branchCount));
+				if (storedItems > eventList.Count)
+					storedItems = eventList.Count;
+				eventListData = JsonMapper.ToJson (eventList.GetRange (eventList.Count - storedItems, storedItems));
 			}
 		}
 
@@ -233,7 +233,7 @@ namespace VELTAVIK
 				event_log.Add(evt.Name, new MetricTracker());
 			event_log[evt.Name].Track(evt.Value.Length, evt.EncodeTime);
 		}
-		private string _SendGeneralEvents(List<General>events,string session)
+		private string _SendGeneralEvents(List<General>events,string sessionKey)
 		{
 			List<Dictionary<string,object>> g = new List<Dictionary<string,object>>();
 			foreach(General evt in events)
@@ -244,7 +244,7 @@ namespace VELTAVIK
 				g.Add(e);
 			}
 			
-			Dictionary<string,object> data = new Dictionary<string,object> { {"events", g}, {"session_id", session} };
+			Dictionary<string,object> data = new Dictionary<string,object> { {"events", g}, {"session_id", sessionKey} };
 			
 			return Server.PostEvent("/general_metrics", data);
 		}

@@ -285,7 +285,7 @@ namespace VELTAVIK
         /// </summary>
         /// <returns>The server response.</returns>
         /// <param name="events">Events.</param>
-        private string _SendGeneralEvents(List<VELTAVIK.Events.General> events, string session)
+        private string _SendGeneralEvents(List<VELTAVIK.Events.General> events, string sessionKey)
         {
             List<Dictionary<string, object>> eventObjects = new List<Dictionary<string, object>> ();
             Dictionary<string, object> obj;
@@ -300,7 +300,7 @@ namespace VELTAVIK
             }
             obj = new Dictionary<string, object>();
             obj.Add ("events", eventObjects);
-			obj.Add ("session_id", session);
+			obj.Add ("session_id", sessionKey);
             string responseVal = Server.PostEvent ("/general_metrics", obj);
             return responseVal;
 		}
