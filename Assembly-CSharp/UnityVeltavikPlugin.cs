@@ -47,8 +47,8 @@ public class UnityVeltavikPlugin : MonoBehaviour
             // set debugger if not suppressed
             if( !supressDebug )
             {
-                API.logger = UnityEngine.Debug.Log;
-                API.errLogger = UnityEngine.Debug.LogError;
+                API.logger = Debug.Log;
+                API.errLogger = Debug.LogError;
             }
             else
             {
@@ -183,7 +183,7 @@ public class UnityVeltavikPlugin : MonoBehaviour
 				{"processorcount", SystemInfo.processorCount.ToString()},
 				{"processortype", SystemInfo.processorType},
 				{"devicetype", SystemInfo.deviceType.ToString()},
-				{"deviceUID", SystemInfo.deviceUniqueIdentifier.ToString()},
+				{"deviceUID", SystemInfo.deviceUniqueIdentifier},
                 {"applicationDataRoot", Application.persistentDataPath},
                 {"platform", Application.platform.ToString()}
 		};

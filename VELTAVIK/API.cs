@@ -52,11 +52,11 @@ namespace VELTAVIK
         /// Teaches LitJson to write a string-keyed object dictionary as a JSON object, one property
         /// per entry. Every ToJson call on event data in this library relies on it.
         /// </summary>
-        static API() // ExportDictionary inner function
+        static API()
         {
             JsonMapper.RegisterExporter<Dictionary<string, object>>((Dictionary<string, object> d, JsonWriter w) => {
                 w.WriteObjectStart();
-                foreach(System.Collections.Generic.KeyValuePair<string, object> pair in d )
+                foreach(KeyValuePair<string, object> pair in d )
                 {
                     w.WritePropertyName( pair.Key );
                     w.WritePropertyValue( pair.Value );
@@ -417,7 +417,7 @@ namespace VELTAVIK
                 // replace it.
                 session.AddVELTAVIKStandardData( ref data );
                 
-                string json_str = LitJson.JsonMapper.ToJson(data);
+                string json_str = JsonMapper.ToJson(data);
                 
                 eventStopwatch.Stop();
                 Log("Encoding event " + evtName + " took " + eventStopwatch.ElapsedMilliseconds + " ms");

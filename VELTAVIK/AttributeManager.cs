@@ -119,7 +119,7 @@ namespace VELTAVIK
             
             try
             {
-                string ret = LitJson.JsonMapper.ToJson(data);
+                string ret = JsonMapper.ToJson(data);
                 
                 // If we've been setup to log general events, do it here
                 if (LogGeneralEvent != null)
@@ -344,32 +344,32 @@ namespace VELTAVIK
 
         #region Instance Tracker
 
-        System.WeakReference owner = null;
+        WeakReference owner = null;
         Type ownerType = null;
         
         Dictionary<string, List<FieldInfo>> fieldMap = new Dictionary<string, List<FieldInfo>>();
 
         void RegisterStaticVELTAVIKDataAttributes()
         {
-            RegisterVELTAVIKDataAttributes(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            RegisterVELTAVIKDataAttributes(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         }
 
         void RegisterNonStaticVELTAVIKDataAttributes()
         {
-            RegisterVELTAVIKDataAttributes(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            RegisterVELTAVIKDataAttributes(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         }
 
         void RemoveStaticVELTAVIKDataAttributes()
         {
-            UnregisterVELTAVIKDataAttributes(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            UnregisterVELTAVIKDataAttributes(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         }
 
         void RemoveNonStaticVELTAVIKDataAttributes()
         {
-            UnregisterVELTAVIKDataAttributes(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            UnregisterVELTAVIKDataAttributes(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         }
 
-        void UnregisterVELTAVIKDataAttributes(System.Reflection.BindingFlags flags)
+        void UnregisterVELTAVIKDataAttributes(BindingFlags flags)
         {
             System.Reflection.FieldInfo[] fields = ownerType.GetFields(flags);
 
@@ -388,9 +388,9 @@ namespace VELTAVIK
                 }
             }
 
-            System.Reflection.MethodInfo[] methods = ownerType.GetMethods(flags);
+            MethodInfo[] methods = ownerType.GetMethods(flags);
 
-            foreach (System.Reflection.MethodInfo mInfo in methods)
+            foreach (MethodInfo mInfo in methods)
             {
                 // Get attribute from property
                 object[] attrs = mInfo.GetCustomAttributes(true);
@@ -406,7 +406,7 @@ namespace VELTAVIK
             }
         }
 
-        void RegisterVELTAVIKDataAttributes(System.Reflection.BindingFlags flags)
+        void RegisterVELTAVIKDataAttributes(BindingFlags flags)
         {
             System.Reflection.FieldInfo[] fields = ownerType.GetFields(flags);
 
@@ -425,9 +425,9 @@ namespace VELTAVIK
                 }
             }
 
-            System.Reflection.MethodInfo[] methods = ownerType.GetMethods(flags);
+            MethodInfo[] methods = ownerType.GetMethods(flags);
 
-            foreach (System.Reflection.MethodInfo mInfo in methods)
+            foreach (MethodInfo mInfo in methods)
             {
                 // Get attribute from property
                 object[] attrs = mInfo.GetCustomAttributes(true);

@@ -74,16 +74,12 @@ namespace VELTAVIK
 		}
 		public Error ProcessEventBatch(int batchSize, string sessionKey)
 		{
-			eventList.RemoveAll(new Predicate<Events.General>(session.ConfigManager.IsBlacklisted));
+			eventList.RemoveAll(session.ConfigManager.IsBlacklisted);
 
-			List<General> sending_events = null;
-
-			
-			int count = 0;
-			count = Math.Min(batchSize, eventList.Count);
+			int count = Math.Min(batchSize, eventList.Count);
 			if(count == 0) return Error.OK;
 			
-			sending_events = eventList.GetRange(0,count);
+			List<General> sending_events = eventList.GetRange(0,count);
 			if(sending_events == null)return Error.OK;
 			
 			string response = _SendGeneralEvents (sending_events,sessionKey);

@@ -18,12 +18,12 @@ namespace VELTAVIK
 		long maxEncodeTime;
 		long totalEncodeTime;
 
-		public float AvgBytes {get { return (float)bytesSent / (float)timesCalled;}}
+		public float AvgBytes {get { return (float)bytesSent / timesCalled;}}
 		
 		public Int64 TotalTime {get{return totalEncodeTime;}}
 		public Int64 MinTime {get{return minEncodeTime;}}
 		public Int64 MaxTime {get{return maxEncodeTime;}}
-		public float AvgTime {get{return (float)totalEncodeTime/(float)timesCalled;}}
+		public float AvgTime {get{return (float)totalEncodeTime/timesCalled;}}
 
 		public UInt32 MinBytes{get{return minBytesSent;}}
 		public UInt32 MaxBytes{get{return maxBytesSent;}}

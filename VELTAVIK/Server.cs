@@ -81,7 +81,7 @@ namespace VELTAVIK
 						r = sock.Receive(response);
 						if(r > 0)
 						{
-							string sub = new string(chars, 0, decoder.GetChars(response, 0, r, chars, 0)).Trim('\0');;
+							string sub = new string(chars, 0, decoder.GetChars(response, 0, r, chars, 0)).Trim('\0');
 							raw_response	+= sub;
 						}
 					}
@@ -109,7 +109,7 @@ namespace VELTAVIK
 						}
 						if(payload_length != -1 || r == 0)
 						{
-							string[] spl = raw_response.ToString().Split(new string[] {"\r\n\r\n"}, StringSplitOptions.None);
+							string[] spl = raw_response.Split(new string[] {"\r\n\r\n"}, StringSplitOptions.None);
 							if(spl.Length >= 2)
 							{
 								if(r == 0 || Encoding.UTF8.GetByteCount(spl[1]) == payload_length)
@@ -128,7 +128,7 @@ namespace VELTAVIK
 								r = sock.Receive(response);
 								if(r > 0)
 								{
-									string sub = new string(chars, 0, decoder.GetChars(response, 0, r, chars, 0)).Trim('\0');;
+									string sub = new string(chars, 0, decoder.GetChars(response, 0, r, chars, 0)).Trim('\0');
 									raw_response	+= sub;
 									API.Log("Got string\n" + sub);
 									API.Log("RECEIVED " + r + " BYTES");

@@ -66,7 +66,7 @@ namespace VELTAVIK
 		
 		private string timestamp()
 		{
-			string val = (DateTime.UtcNow).ToString("u");
+			string val = DateTime.UtcNow.ToString("u");
 			API.Log("Timestamp is " + val);
 			return val;
 		}
@@ -75,12 +75,12 @@ namespace VELTAVIK
 		{
 			string val = sessionStart.ToString("u");
 			API.Log("session start is " + val);
-			return sessionStart.ToString("u");
+			return val;
 		}
 		
 		private string platform()
 		{
-			string ret = "unknown";
+			string ret;
 			if(!PlatformStats.TryGetValue("platform",out ret)) ret = "unknown";
 			return ret;
 		}
@@ -110,7 +110,7 @@ namespace VELTAVIK
 		static Session()
 		{
 			sessionStart = DateTime.MinValue;
-			JsonMapper.RegisterExporter<float> ((float f,LitJson.JsonWriter w) => w.Write ((double)f)); 
+			JsonMapper.RegisterExporter<float> ((float f,JsonWriter w) => w.Write ((double)f)); 
 			JsonMapper.RegisterDictionary<List<string>>();
 			var s = new ErrorResponse();
 
@@ -124,7 +124,7 @@ namespace VELTAVIK
 		
 		public bool Authenticate()
 		{
-			Dictionary<string,System.Object> data = new Dictionary<string, object>();
+			Dictionary<string,object> data = new Dictionary<string, object>();
 			
 			data.Add("api_key",API_Key);
 			data.Add ("game_ver",GAME_VER);

@@ -6,8 +6,8 @@ namespace VELTAVIK
     /// Only fields and methods are scanned. Tagged methods are invoked with no arguments, so they
     /// must take no parameters.
     /// </summary>
-    [System.AttributeUsage(System.AttributeTargets.Method | System.AttributeTargets.Field)]
-    public class VELTAVIKDataAttribute : System.Attribute
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Field)]
+    public class VELTAVIKDataAttribute : Attribute
     {
         // Example: __CLASS__.__MEMBER__
         public string[] events;
