@@ -120,23 +120,20 @@ namespace VELTAVIK
 		public Error ProcessEventBatch(int batchSize, string sessionKey)
 		{
             lastEventsSent = 0;
-			List<VELTAVIK.Events.General> currentMetric = null;
-            int numberToGet = 0;
 			// Sends the oldest events first. At most batchSize events go out per call.
-			numberToGet = Math.Min(batchSize, eventList.Count);
+			int numberToGet = Math.Min(batchSize, eventList.Count);
 
 			if(numberToGet == 0)
 				return Error.OK;
 			
-            currentMetric = eventList.GetRange(0, numberToGet);
+            List<VELTAVIK.Events.General> currentMetric = eventList.GetRange(0, numberToGet);
 			
 			if(currentMetric == null)
 				// There are no events to do anything with, so exit this function
 				return Error.OK;
 
             // Transmit. If successful, remove from transmission queue.
-            string response;
-			response = _SendGeneralEvents(currentMetric, sessionKey);
+            string response = _SendGeneralEvents(currentMetric, sessionKey);
 
             // Check for error
             if (response == null || response != "{}")
@@ -165,7 +162,8 @@ namespace VELTAVIK
                     eventList.Clear();
                 }
                 
-            }			CacheEventListData();
+            }
+			CacheEventListData();
             ClearRetryDelay();
 			// Update our saved events again
 			SaveEvents ();
@@ -176,7 +174,7 @@ namespace VELTAVIK
 		{
             foreach(var metric in event_log)
             {
-                VELTAVIKHelper.Log("Event " + metric.Key + " " + metric.Value.ToString());
+                VELTAVIKHelper.Log("Event " + metric.Key + " " + metric.Value);
             }
 		}
 		/// <summary>
@@ -246,7 +244,7 @@ namespace VELTAVIK
             // write.
             SaveEvents(); // This is responsible for events that need to be persistent at any given time
             return newMetric;
-            }
+        }
 
 		/// <summary>
 		/// Caches the printed JSON data for the metric so we don't pay for multiple serializations.
@@ -301,8 +299,7 @@ namespace VELTAVIK
             obj = new Dictionary<string, object>();
             obj.Add ("events", eventObjects);
 			obj.Add ("session_id", sessionKey);
-            string responseVal = Server.PostEvent ("/general_metrics", obj);
-            return responseVal;
+            return Server.PostEvent ("/general_metrics", obj);
 		}
 	}
 }

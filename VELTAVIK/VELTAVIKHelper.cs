@@ -209,11 +209,11 @@ namespace VELTAVIK
                     e = Error.AUTHENTICATION_FAILED;
             }
 
-            catch (System.UnauthorizedAccessException)
+            catch (UnauthorizedAccessException)
             {
                 e = Error.BAD_DATA_ROOT;
             }
-            catch (System.IO.DirectoryNotFoundException)
+            catch (DirectoryNotFoundException)
             {
                 e = Error.BAD_DATA_ROOT;
             }
@@ -501,12 +501,12 @@ namespace VELTAVIK
 			AttributeManager.RemoveObject (o);
 		}
 
-		public void TrackType(System.Type t)
+		public void TrackType(Type t)
 		{
 			AttributeManager.ManageType (t);
 		}
 		
-		public void UntrackType(System.Type t)
+		public void UntrackType(Type t)
 		{
 			AttributeManager.RemoveType (t);
 		}
